@@ -1,0 +1,96 @@
+using EasyNetQ.Internals;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace TextTranscoder.Helper
+{
+    /// <summary>
+    /// Copies each queued source file into the target tree, re-encoded with the chosen encoding,
+    /// across several thread-pool tasks that share one queue.
+    /// </summary>
+    class ENCODEConverter
+    {
+        EncodingInfo encodingInfo;
+        string SourceFolder;
+        string TargetFolder;
+
+        public delegate void ShowProgressStatus(int iValue, string sText);
+        AsyncQueue<string> _encodeQueue;
+        readonly System.Threading.CancellationTokenSource _cancellationToken;
+        public ShowProgressStatus ShowprogressStatus;
+        int FilesTotalCount;
+        int CompletePercentage;
+
+        public ENCODEConverter(AsyncQueue<string> encodeQueue, EncodingInfo encodingInfo, string sTargetFolder, string sSourceFolder,
+            System.Threading.CancellationTokenSource cancellationToken)
+        {
+            _encodeQueue = encodeQueue;
+            // Captured once here; progress is measured against this starting count, so items added
+            // later are not counted.
+            FilesTotalCount = encodeQueue.Count;
+            this.encodingInfo = encodingInfo;
+            TargetFolder = sTargetFolder;
+            SourceFolder = sSourceFolder;
+            _cancellationToken = cancellationToken;
+        }
+
+        public void ConvertFiles()
+        {
+            ThreadPool.GetAvailableThreads(out int workThreads, out int availableThreads);
+            // Starts at most two thirds of the free completion-port threads, and no more tasks
+            // than there are queued files.
+            availableThreads = (int)(availableThreads * 0.6666666666666666);
+            var taskList = new List<Task>();
+            for (int index = 0; index < availableThreads && _encodeQueue.Count > 0; index++)
+            {
+                taskList.Add(Task.Run(async () => { await DoThreadActionAsync(); }));
+            }
+        }
+
+        async Task DoThreadActionAsync()
+        {
+            while (_encodeQueue.Count != 0)
+            {
+                if (_cancellationToken.IsCancellationRequested) { break; }
+
+                var sSourceFilePath = _encodeQueue.DequeueAsync().Result;
+                // Maps the path by plain text replacement, so every occurrence of the source
+                // folder text in the path is swapped.
+                var sTargetFilePath = sSourceFilePath.Replace(SourceFolder, TargetFolder);
+                var sTargetDirectory = Path.GetDirectoryName(sTargetFilePath);
+
+                // Paths that no longer exist as files are dequeued and skipped without writing
+                // anything.
+                if (File.Exists(sSourceFilePath))
+                {
+                    var ss = File.ReadAllText(sSourceFilePath);
+                    if (!Directory.Exists(sTargetDirectory))
+                    {
+                        Directory.CreateDirectory(sTargetDirectory);
+                    }
+
+                    File.WriteAllText(sTargetFilePath, ss, encodingInfo.GetEncoding());
+                    // Each task stops after writing one file.
+                    break;
+                }
+            }
+
+            lock (this)
+            {
+                // Float math keeps the ratio fractional before scaling; for example 10 total with
+                // 7 left gives 30.
+                CompletePercentage = (int)(((float)FilesTotalCount - (float)_encodeQueue.Count) / FilesTotalCount * 100);
+            }
+
+            Dispatcher.CurrentDispatcher.Invoke(() =>
+                ShowprogressStatus(CompletePercentage, $"{FilesTotalCount - _encodeQueue.Count} of {FilesTotalCount} is completed... Press 'Esc' Key to cancel..."));
+
+            await Task.Delay(100);
+        }
+    }
+}
