@@ -10,9 +10,6 @@ namespace TextTranscoder.View
 
     using Helper;
 
-    using Microsoft.WindowsAPICodePack.Dialogs;
-    using Microsoft.WindowsAPICodePack.Shell;
-
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
@@ -720,6 +717,18 @@ namespace TextTranscoder.View
                 }
             }
             return null;
+        }
+
+        private ancestorItem? FindAncestor<ancestorItem>(DependencyObject obj) where ancestorItem : DependencyObject
+        {
+            // The walk goes up from the given element and returns the nearest ancestor of the
+            // type, so a header check box finds its own TreeViewItem.
+            DependencyObject? parent = VisualTreeHelper.GetParent(obj);
+            while (parent != null && parent is not ancestorItem)
+            {
+                parent = VisualTreeHelper.GetParent(parent);
+            }
+            return (ancestorItem?)parent;
         }
 
         private void CheckAllTreeViewItems(TreeViewItem parentItem)
