@@ -1,0 +1,106 @@
+using EasyNetQ.Internals;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using TextTranscoder.Helper;
+using Xunit;
+
+namespace TextTranscoder.Tests
+{
+    /// <summary>
+    /// Drives the converter the way MainWindow.InitiateConvertion does: a queue of paths, the
+    /// chosen encoding, the target and source folders and a cancellation token.
+    /// </summary>
+    public class ENCODEConverterTests : IDisposable
+    {
+        readonly string RootFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string SourceFolder;
+        readonly string TargetFolder;
+        readonly EncodingInfo encodingInfo = Encoding.GetEncodings().First(en => en.Name == "utf-16");
+
+        public ENCODEConverterTests()
+        {
+            SourceFolder = Path.Combine(RootFolder, "source");
+            TargetFolder = Path.Combine(RootFolder, "target");
+            Directory.CreateDirectory(Path.Combine(SourceFolder, "sub"));
+            Directory.CreateDirectory(TargetFolder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(RootFolder, true);
+        }
+
+        [Fact]
+        public void ConvertFiles_WritesEveryQueuedFileUnderTargetInChosenEncoding()
+        {
+            // Fewer completion-port threads than files, so each task has to convert several files.
+            ThreadPool.GetMaxThreads(out int workThreads, out int completionPortThreads);
+            ThreadPool.SetMaxThreads(workThreads, Environment.ProcessorCount);
+            try
+            {
+                const string sText = "Grüße, naïve café – 你好";
+                var lstSourceFiles = new List<string>();
+                for (int index = 0; index < 2 * Environment.ProcessorCount + 2; index++)
+                {
+                    lstSourceFiles.Add(Path.Combine(SourceFolder, index % 2 == 0 ? "" : "sub", $"file{index}.txt"));
+                    File.WriteAllText(lstSourceFiles[index], sText);
+                }
+
+                var encodeQueue = new AsyncQueue<string>();
+                foreach (var sFileName in lstSourceFiles.Append(Path.Combine(SourceFolder, "missing.txt")))
+                {
+                    encodeQueue.Enqueue(sFileName);
+                }
+                var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, new CancellationTokenSource());
+                oEncConverter.ShowprogressStatus = (iValue, sStatus) => { };
+                oEncConverter.ConvertFiles();
+
+                var encoding = encodingInfo.GetEncoding();
+                var expected = encoding.GetPreamble().Concat(encoding.GetBytes(sText)).ToArray();
+                var lstTargetFiles = lstSourceFiles.Select(s => Path.Combine(TargetFolder, Path.GetRelativePath(SourceFolder, s))).ToList();
+                Assert.True(SpinWait.SpinUntil(() => lstTargetFiles.All(s => ReadOrNull(s)?.SequenceEqual(expected) == true), TimeSpan.FromSeconds(10)));
+                Assert.Equal(lstTargetFiles.Order(), Directory.GetFiles(TargetFolder, "*", SearchOption.AllDirectories).Order());
+            }
+            finally
+            {
+                ThreadPool.SetMaxThreads(workThreads, completionPortThreads);
+            }
+        }
+
+        [Fact]
+        public void ConvertFiles_WritesNothingWhenCancelledBeforeStart()
+        {
+            var sFileName = Path.Combine(SourceFolder, "file.txt");
+            File.WriteAllText(sFileName, "text");
+            var encodeQueue = new AsyncQueue<string>();
+            encodeQueue.Enqueue(sFileName);
+            var cancellationToken = new CancellationTokenSource();
+            cancellationToken.Cancel();
+            var reported = new ManualResetEventSlim();
+
+            var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, cancellationToken);
+            oEncConverter.ShowprogressStatus = (iValue, sStatus) => reported.Set();
+            oEncConverter.ConvertFiles();
+
+            Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Empty(Directory.GetFiles(TargetFolder, "*", SearchOption.AllDirectories));
+        }
+
+        // A file that is missing or still held open by its writer is not there yet.
+        static byte[]? ReadOrNull(string sPath)
+        {
+            try
+            {
+                return File.ReadAllBytes(sPath);
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+    }
+}
