@@ -75,8 +75,6 @@ namespace TextTranscoder.Helper
                     }
 
                     File.WriteAllText(sTargetFilePath, ss, encodingInfo.GetEncoding());
-                    // Each task stops after writing one file.
-                    break;
                 }
             }
 
