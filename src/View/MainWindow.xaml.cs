@@ -134,6 +134,14 @@ namespace TextTranscoder.View
 
         private void FileSystemWatcher_Created(object sender, FileSystemEventArgs e)
         {
+            // The watcher raises this on a thread-pool thread, so the handler runs again on the
+            // window's own thread, which owns the controls it touches.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => FileSystemWatcher_Created(sender, e));
+                return;
+            }
+
             // When the target lies inside the watched source tree, every converted file written
             // there raises another Created event and gets converted again. So monitoring is
             // switched off before going further.
@@ -206,6 +214,9 @@ namespace TextTranscoder.View
             isCancelTriggered = false;
             if (SourceFolder != string.Empty)
             {
+                // The watcher follows every chosen source folder, whether or not its files are
+                // shown.
+                fileSystemWatcher.Path = SourceFolder;
                 if (chkShowSourceFiles.IsChecked!.Value)
                 {
                     TreeViewItem parent = new TreeViewItem();
@@ -217,9 +228,6 @@ namespace TextTranscoder.View
                     parent.Tag = folderInfoHelper;
                     tvwSource.Items.Add(parent);
                     parent.IsExpanded = true;
-                    // The watcher path is only assigned here, and only when source files are
-                    // shown. Monitoring therefore depends on this branch having run.
-                    fileSystemWatcher.Path = SourceFolder;
                     AddFilesToTreeView(SourceFolder, parent);
                 }
             }
@@ -549,8 +557,8 @@ namespace TextTranscoder.View
         {
             try
             {
-                // An empty watcher path means no source folder was loaded into the tree. In that
-                // case the checkbox is turned back off instead of starting monitoring.
+                // An empty watcher path means no source folder was chosen. In that case the
+                // checkbox is turned back off instead of starting monitoring.
                 if (fileSystemWatcher.Path != string.Empty)
                 {
                     // Turning on EnableRaisingEvents starts monitoring. Minimizing then hides the
