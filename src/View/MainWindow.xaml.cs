@@ -243,6 +243,9 @@ namespace TextTranscoder.View
         {
             if (tvwSource.Items.Count > 0)
             {
+                // As in btnStartConversionFolders_Click, an earlier Esc press must not abort
+                // queueing.
+                isCancelTriggered = false;
                 // Call the method to get all selected files as a List<string>
                 StartConversion(GetSelectedFilesListFromTreeview((TreeViewItem)tvwSource.Items[0]).ToArray());
             }
