@@ -1,6 +1,7 @@
 using EasyNetQ.Internals;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -88,6 +89,50 @@ namespace TextTranscoder.Tests
 
             Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
             Assert.Empty(Directory.GetFiles(TargetFolder, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void ConvertFiles_ReportsAFileThatCannotBeRead()
+        {
+            var sFileName = Path.Combine(SourceFolder, "locked.txt");
+            File.WriteAllText(sFileName, "text");
+            var encodeQueue = new AsyncQueue<string>();
+            encodeQueue.Enqueue(sFileName);
+            var reported = new ManualResetEventSlim();
+
+            using (new FileStream(sFileName, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, new CancellationTokenSource());
+                oEncConverter.ShowprogressStatus = (iValue, sStatus) => { if (sStatus.Contains("locked.txt")) { reported.Set(); } };
+                oEncConverter.ConvertFiles();
+
+                Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
+            }
+        }
+
+        [Fact]
+        public void ConvertFiles_ReadsTextThatIsNotUtf8InTheAnsiCodePage()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            // en-US uses code page 1252, where 0xFC is 'ü' and 0xDF is 'ß'.
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                File.WriteAllBytes(Path.Combine(SourceFolder, "legacy.txt"), new byte[] { 0x47, 0x72, 0xFC, 0xDF, 0x65 });
+                var encodeQueue = new AsyncQueue<string>();
+                encodeQueue.Enqueue(Path.Combine(SourceFolder, "legacy.txt"));
+                var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, new CancellationTokenSource());
+                oEncConverter.ShowprogressStatus = (iValue, sStatus) => { };
+                oEncConverter.ConvertFiles();
+
+                var encoding = encodingInfo.GetEncoding();
+                var expected = encoding.GetPreamble().Concat(encoding.GetBytes("Grüße")).ToArray();
+                Assert.True(SpinWait.SpinUntil(() => ReadOrNull(Path.Combine(TargetFolder, "legacy.txt"))?.SequenceEqual(expected) == true, TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         // A file that is missing or still held open by its writer is not there yet.

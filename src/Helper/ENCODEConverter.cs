@@ -1,5 +1,6 @@
 using EasyNetQ.Internals;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -50,6 +51,9 @@ namespace TextTranscoder.Helper
             {
                 taskList.Add(Task.Run(async () => { await DoThreadActionAsync(); }));
             }
+            // A task that throws, for example on a locked or unreadable file, stops there; once
+            // every task has ended, the error is reported on the status line.
+            Task.WhenAll(taskList).ContinueWith(t => ShowprogressStatus(CompletePercentage, "Conversion Failed: " + t.Exception!.InnerException!.Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         async Task DoThreadActionAsync()
@@ -58,7 +62,8 @@ namespace TextTranscoder.Helper
             {
                 if (_cancellationToken.IsCancellationRequested) { break; }
 
-                var sSourceFilePath = _encodeQueue.DequeueAsync().Result;
+                // Another task may have taken the last file since Count was read.
+                if (!_encodeQueue.TryDequeue(out var sSourceFilePath)) { break; }
                 // Maps the path by plain text replacement, so every occurrence of the source
                 // folder text in the path is swapped.
                 var sTargetFilePath = sSourceFilePath.Replace(SourceFolder, TargetFolder);
@@ -68,7 +73,17 @@ namespace TextTranscoder.Helper
                 // anything.
                 if (File.Exists(sSourceFilePath))
                 {
-                    var ss = File.ReadAllText(sSourceFilePath);
+                    string ss;
+                    try
+                    {
+                        // Text without a byte order mark is read as UTF-8 when it is valid UTF-8,
+                        // and otherwise in the system's legacy ANSI code page.
+                        ss = File.ReadAllText(sSourceFilePath, new UTF8Encoding(false, true));
+                    }
+                    catch (DecoderFallbackException)
+                    {
+                        ss = File.ReadAllText(sSourceFilePath, CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage)!);
+                    }
                     if (!Directory.Exists(sTargetDirectory))
                     {
                         Directory.CreateDirectory(sTargetDirectory);
