@@ -142,6 +142,15 @@ namespace TextTranscoder.View
                 return;
             }
 
+            // Monitoring skips StartConversion's checks, and New or a cancelled dialog can empty a
+            // folder while it runs. Without both folders and an encoding the file is left alone.
+            if (SourceFolder == string.Empty || TargetFolder == string.Empty || SelecteEncodeIndex < 0)
+            {
+                System.Windows.MessageBox.Show("Please select the Source Folder, Target Folder and Target Encoding to Monitor", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                chkFolderMonitoring.IsChecked = false;
+                return;
+            }
+
             // When the target lies inside the watched source tree, every converted file written
             // there raises another Created event and gets converted again. So monitoring is
             // switched off before going further.
@@ -381,9 +390,8 @@ namespace TextTranscoder.View
             _cancellationTokenSource = new CancellationTokenSource();
 
             AsyncQueue<string> lstFiles = new AsyncQueue<string>();
-            // SelecteEncodeIndex stays -1 until a selection is made. StartConversion checks for a
-            // selected encoding before this is reached, but the monitoring path calls this method
-            // directly.
+            // SelecteEncodeIndex stays -1 until a selection is made. StartConversion and
+            // FileSystemWatcher_Created check for a selected encoding before this is reached.
             EncodingInfo encodeSelected = SysEncodings[SelecteEncodeIndex];
 
             // Get all text files from the source folder
