@@ -592,8 +592,10 @@ namespace TextTranscoder.View
                     btnSourceFolderChange.Focus();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                chkFolderMonitoring.IsChecked = false;
+                System.Windows.MessageBox.Show("Folder Monitoring is Failed\n" + ex.Message, "Issue Raised");
             }
         }
 
