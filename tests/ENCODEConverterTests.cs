@@ -96,15 +96,11 @@ namespace TextTranscoder.Tests
         {
             var sFileName = Path.Combine(SourceFolder, "locked.txt");
             File.WriteAllText(sFileName, "text");
-            var encodeQueue = new AsyncQueue<string>();
-            encodeQueue.Enqueue(sFileName);
             var reported = new ManualResetEventSlim();
 
             using (new FileStream(sFileName, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, new CancellationTokenSource());
-                oEncConverter.ShowprogressStatus = (iValue, sStatus) => { if (sStatus.Contains("locked.txt")) { reported.Set(); } };
-                oEncConverter.ConvertFiles();
+                ConvertFile(sFileName, SourceFolder, (iValue, sStatus) => { if (sStatus.Contains("locked.txt")) { reported.Set(); } });
 
                 Assert.True(reported.Wait(TimeSpan.FromSeconds(10)));
             }
@@ -119,11 +115,7 @@ namespace TextTranscoder.Tests
             try
             {
                 File.WriteAllBytes(Path.Combine(SourceFolder, "legacy.txt"), new byte[] { 0x47, 0x72, 0xFC, 0xDF, 0x65 });
-                var encodeQueue = new AsyncQueue<string>();
-                encodeQueue.Enqueue(Path.Combine(SourceFolder, "legacy.txt"));
-                var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, new CancellationTokenSource());
-                oEncConverter.ShowprogressStatus = (iValue, sStatus) => { };
-                oEncConverter.ConvertFiles();
+                ConvertFile(Path.Combine(SourceFolder, "legacy.txt"), SourceFolder, (iValue, sStatus) => { });
 
                 var encoding = encodingInfo.GetEncoding();
                 var expected = encoding.GetPreamble().Concat(encoding.GetBytes("Grüße")).ToArray();
@@ -133,6 +125,26 @@ namespace TextTranscoder.Tests
             {
                 CultureInfo.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void ConvertFiles_KeepsTheRelativePathWhenTheSourceEndsInASeparator()
+        {
+            // A drive root such as E:\ is chosen with its separator.
+            File.WriteAllText(Path.Combine(SourceFolder, "sub", "file.txt"), "text");
+            ConvertFile(Path.Combine(SourceFolder, "sub", "file.txt"), SourceFolder + Path.DirectorySeparatorChar, (iValue, sStatus) => { });
+
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(TargetFolder, "sub", "file.txt")), TimeSpan.FromSeconds(10)));
+        }
+
+        // Converts one file the way MainWindow.InitiateConvertion does.
+        void ConvertFile(string sFileName, string sSourceFolder, ENCODEConverter.ShowProgressStatus showProgressStatus)
+        {
+            var encodeQueue = new AsyncQueue<string>();
+            encodeQueue.Enqueue(sFileName);
+            var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, sSourceFolder, new CancellationTokenSource());
+            oEncConverter.ShowprogressStatus = showProgressStatus;
+            oEncConverter.ConvertFiles();
         }
 
         // A file that is missing or still held open by its writer is not there yet.

@@ -64,9 +64,9 @@ namespace TextTranscoder.Helper
 
                 // Another task may have taken the last file since Count was read.
                 if (!_encodeQueue.TryDequeue(out var sSourceFilePath)) { break; }
-                // Maps the path by plain text replacement, so every occurrence of the source
-                // folder text in the path is swapped.
-                var sTargetFilePath = sSourceFilePath.Replace(SourceFolder, TargetFolder);
+                // Keeps the path relative to the source folder, also for a drive root such as E:\
+                // that ends in a separator.
+                var sTargetFilePath = Path.Combine(TargetFolder, Path.GetRelativePath(SourceFolder, sSourceFilePath));
                 var sTargetDirectory = Path.GetDirectoryName(sTargetFilePath);
 
                 // Paths that no longer exist as files are dequeued and skipped without writing
