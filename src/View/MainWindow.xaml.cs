@@ -161,6 +161,9 @@ namespace TextTranscoder.View
                 fileSystemWatcher.EnableRaisingEvents = false;
             }
 
+            // As in btnStartConversion_Click, an earlier Esc press must not abort queueing.
+            isCancelTriggered = false;
+
             // A newly created directory is converted as a whole, including all of its nested
             // files. A created file is converted on its own.
             if (Directory.Exists(e.FullPath))
