@@ -45,7 +45,7 @@ namespace TextTranscoder.Helper
             ThreadPool.GetAvailableThreads(out int workThreads, out int availableThreads);
             // Starts at most two thirds of the free completion-port threads, and no more tasks
             // than there are queued files.
-            availableThreads = (int)(availableThreads * 0.6666666666666666);
+            availableThreads = (int)(availableThreads * (2.0 / 3.0));
             var taskList = new List<Task>();
             for (int index = 0; index < availableThreads && _encodeQueue.Count > 0; index++)
             {
@@ -73,23 +73,23 @@ namespace TextTranscoder.Helper
                 // anything.
                 if (File.Exists(sSourceFilePath))
                 {
-                    string ss;
+                    string sText;
                     try
                     {
                         // Text without a byte order mark is read as UTF-8 when it is valid UTF-8,
                         // and otherwise in the system's legacy ANSI code page.
-                        ss = File.ReadAllText(sSourceFilePath, new UTF8Encoding(false, true));
+                        sText = File.ReadAllText(sSourceFilePath, new UTF8Encoding(false, true));
                     }
                     catch (DecoderFallbackException)
                     {
-                        ss = File.ReadAllText(sSourceFilePath, CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage)!);
+                        sText = File.ReadAllText(sSourceFilePath, CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage)!);
                     }
                     if (!Directory.Exists(sTargetDirectory))
                     {
                         Directory.CreateDirectory(sTargetDirectory);
                     }
 
-                    File.WriteAllText(sTargetFilePath, ss, encodingInfo.GetEncoding());
+                    File.WriteAllText(sTargetFilePath, sText, encodingInfo.GetEncoding());
                 }
             }
 
@@ -97,7 +97,7 @@ namespace TextTranscoder.Helper
             {
                 // Float math keeps the ratio fractional before scaling; for example 10 total with
                 // 7 left gives 30.
-                CompletePercentage = (int)(((float)FilesTotalCount - (float)_encodeQueue.Count) / FilesTotalCount * 100);
+                CompletePercentage = (int)(((float)FilesTotalCount - _encodeQueue.Count) / FilesTotalCount * 100);
             }
 
             Dispatcher.CurrentDispatcher.Invoke(() =>
