@@ -13,7 +13,7 @@ namespace TextTranscoder.Tests
 {
     /// <summary>
     /// Drives the converter the way MainWindow.InitiateConvertion does: a queue of paths, the
-    /// chosen encoding, the target and source folders and a cancellation token.
+    /// chosen encoding, the target and source folders and a cancellation token source.
     /// </summary>
     public class ENCODEConverterTests : IDisposable
     {
@@ -79,11 +79,11 @@ namespace TextTranscoder.Tests
             File.WriteAllText(sFileName, "text");
             var encodeQueue = new AsyncQueue<string>();
             encodeQueue.Enqueue(sFileName);
-            var cancellationToken = new CancellationTokenSource();
-            cancellationToken.Cancel();
+            var cancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource.Cancel();
             var reported = new ManualResetEventSlim();
 
-            var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, cancellationToken);
+            var oEncConverter = new ENCODEConverter(encodeQueue, encodingInfo, TargetFolder, SourceFolder, cancellationTokenSource);
             oEncConverter.ShowprogressStatus = (iValue, sStatus) => reported.Set();
             oEncConverter.ConvertFiles();
 

@@ -22,13 +22,13 @@ namespace TextTranscoder.Helper
 
         public delegate void ShowProgressStatus(int iValue, string sText);
         AsyncQueue<string> _encodeQueue;
-        readonly System.Threading.CancellationTokenSource _cancellationToken;
+        readonly System.Threading.CancellationTokenSource _cancellationTokenSource;
         public ShowProgressStatus ShowprogressStatus;
         int FilesTotalCount;
         int CompletePercentage;
 
         public ENCODEConverter(AsyncQueue<string> encodeQueue, EncodingInfo encodingInfo, string sTargetFolder, string sSourceFolder,
-            System.Threading.CancellationTokenSource cancellationToken)
+            System.Threading.CancellationTokenSource cancellationTokenSource)
         {
             _encodeQueue = encodeQueue;
             // Captured once here; progress is measured against this starting count, so items added
@@ -37,7 +37,7 @@ namespace TextTranscoder.Helper
             this.encodingInfo = encodingInfo;
             TargetFolder = sTargetFolder;
             SourceFolder = sSourceFolder;
-            _cancellationToken = cancellationToken;
+            _cancellationTokenSource = cancellationTokenSource;
         }
 
         public void ConvertFiles()
@@ -60,7 +60,7 @@ namespace TextTranscoder.Helper
         {
             while (_encodeQueue.Count != 0)
             {
-                if (_cancellationToken.IsCancellationRequested) { break; }
+                if (_cancellationTokenSource.IsCancellationRequested) { break; }
 
                 // Another task may have taken the last file since Count was read.
                 if (!_encodeQueue.TryDequeue(out var sSourceFilePath)) { break; }
