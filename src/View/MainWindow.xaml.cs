@@ -469,9 +469,8 @@ namespace TextTranscoder.View
                     // selected-file list.
                     FolderItem.Tag = GetFileInfoHelper(dir, false);
                     FolderItem.IsExpanded = true;
-                    TreeViewItem treeViewItem;
-                    parent.Items.Add(treeViewItem = FolderItem);
-                    AddFilesToTreeView(dir, treeViewItem);
+                    parent.Items.Add(FolderItem);
+                    AddFilesToTreeView(dir, FolderItem);
                     // Invoking an empty action at Background priority lets the dispatcher process
                     // pending input first. This is how an Esc press can set isCancelTriggered
                     // while a large tree is still being populated.
@@ -492,7 +491,6 @@ namespace TextTranscoder.View
                     TreeViewItem FileItem = new TreeViewItem();
                     FileItem.Header = Path.GetFileName(file);
                     FileItem.Tag = GetFileInfoHelper(file);
-                    TreeViewItem fileInfoItem = FileItem;
                     System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(
                         System.Windows.Threading.DispatcherPriority.Background,
                         new Action(() =>
@@ -504,7 +502,7 @@ namespace TextTranscoder.View
                     {
                         break;
                     }
-                    parent.Items.Add(fileInfoItem);
+                    parent.Items.Add(FileItem);
                 }
 
             }
