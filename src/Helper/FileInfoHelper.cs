@@ -1,10 +1,10 @@
 namespace TextTranscoder.Helper
 {
+    /// <summary>
+    /// Plain per-file state; IsFile and IsSelectedForConversion default to true.
+    /// </summary>
     class FileInfoHelper
     {
-        /// <summary>
-        /// Plain per-file state; IsFile and IsSelectedForConversion default to true.
-        /// </summary>
         public bool IsConverted { get; set; }
         public bool IsFile { get; set; } = true;
         public bool IsExcluded { get; set; }
